@@ -883,10 +883,10 @@ namespace Sftp_n
                 String product_yyyy = dtRemFile.ToString("yyyyMM");
                 string destDir = this.m_remDir + product_yyyy;
                 System.Collections.ArrayList dfileList = null;
-                // A failed or null listing is taken to mean the folder does not exist yet.
+                // A failed, null or empty listing is taken to mean the folder does not exist yet.
                 try { dfileList = scp.GetFileList(destDir); }
                 catch { }
-                if (dfileList == null)
+                if (dfileList == null || dfileList.Count == 0)
                     scp.Mkdir(destDir);
                 string productFile_nosc = this.sostituisciEstensione(FileName, this.m_locExt0);
                 try
@@ -916,7 +916,7 @@ namespace Sftp_n
             string fullPath = System.IO.Path.GetFullPath(dir + nomeFile);
             return fullPath.Length > baseDir.Length
                 && fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)
-                && System.IO.Path.GetDirectoryName(fullPath).TrimEnd('\\') == baseDir.TrimEnd('\\');
+                && System.IO.Path.GetDirectoryName(fullPath).TrimEnd('\\', '/') == baseDir.TrimEnd('\\', '/');
         }
 
         private string sostituisciEstensione(string file, string nuovaEstensione)

@@ -169,10 +169,10 @@ namespace Log_n
 				m_flags = (int) LOGCFG_DEFAULT;
 
 			if ( m_delOldLogsDays < 0 )
-				m_delOldLogsDays = (int) LOGCFG_DELETE_OLD_LOGS;
+				m_delOldLogsDays = (int) LOGCFG_DELETE_OLD_LOGS_QT_DAYS;
 
 			if ( m_MaxqtLogLines < 0 )
-				m_MaxqtLogLines = (int) LOGCFG_LIMIT_FILE_SIZE;
+				m_MaxqtLogLines = (int) LOGCFG_LIMIT_FILE_SIZE_LINES;
 
 			// A disabled log returns success without opening a file. Later Append calls also
 			// return success, because WriteEnabled reports a skip.

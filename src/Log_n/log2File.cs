@@ -174,10 +174,12 @@ namespace Log_n
 			if ( m_MaxqtLogLines < 0 )
 				m_MaxqtLogLines = (int) LOGCFG_LIMIT_FILE_SIZE_LINES;
 
-			// A disabled log returns success without opening a file. Later Append calls also
-			// return success, because WriteEnabled reports a skip.
-			if ( (m_flags & (int) LOGCFG_LOG_ENABLED) == 0 )
+			// A disabled log closes any file already open and returns success without opening
+			// one. Later Append calls also return success, because WriteEnabled reports a skip.
+			if ( (m_flags & (int) LOGCFG_LOG_ENABLED) == 0 ) {
+				Close ();
 				return LOG_OK;
+			}
 
 			// This removes every file in the log's directory whose last write time is older than
 			// the cutoff, not only files of this log. It runs before any file is opened.
@@ -436,6 +438,7 @@ namespace Log_n
 
 			_removeSeparator (ref argumentDescr);
 			_removeSeparator (ref codeLocationDescr);
+			_removeSeparator (ref strValue);
 			_removeSeparator (ref msg);
 			try {
 				m_fh.WriteLine ("{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}",
@@ -496,13 +499,13 @@ namespace Log_n
 			string strMsg, strMsg1;
 
 			int pos;
-			int len = (int) strValue.Length;
+			int len = (int) pBuffer.Length;
 			strMsg1 = string.Format ("memory dump ({0} bytes)", len);
 			for ( pos = 0, strMsg = ""; pos < len; pos++ ) {
 				//Marca a posição a cada 10 bytes
 				if ( pos % 10 == 0 )
 					strMsg += string.Format ("[da {0} a {1}]=", (int) pos + 1, (int) (pos + 10));
-				int c = Convert.ToInt32 (pBuffer.Substring (pos, 1));
+				int c = (int) pBuffer[pos];
 				string strPrint;
 				if ( (c > (int) LOGCFG_LIMIT_FILE_SIZE) && (c < '\u007F') )
 					strPrint = "(" + c.ToString () + ")";
@@ -549,8 +552,13 @@ namespace Log_n
 			DateTime modTime;
 			foreach ( System.IO.FileInfo f in files ) {
 				modTime = System.IO.File.GetLastWriteTime (f.FullName);
-				if ( modTime < dtMin )
-					System.IO.File.Delete (f.FullName);
+				// An old file that cannot be deleted, being locked or read-only, is left in place.
+				if ( modTime < dtMin ) {
+					try {
+						System.IO.File.Delete (f.FullName);
+					} catch {
+					}
+				}
 			}
 
 			return LOG_OK;
@@ -559,24 +567,24 @@ namespace Log_n
 		private int limitFileSize ()
 		{
 			// When the line count reaches the limit, the current file replaces any earlier rotated
-			// copy, so only two files exist per log. If the move fails, the count is not reset and
-			// rotation is tried again on the next line.
+			// copy, so only two files exist per log. If the earlier copy cannot be deleted or the move
+			// fails, the count is not reset and rotation is tried again on the next line.
 			if ( m_qtLogLines >= m_MaxqtLogLines ) {
 				bool ok = false;
 
 				//rename to the old excel file
 				m_fh.Close ();
-				System.IO.File.Delete (m_fNameTmp);
 
 
 				try {
+					System.IO.File.Delete (m_fNameTmp);
 					System.IO.File.Move (m_fName, m_fNameTmp);
 					ok = true;
 				} catch {
 					ok = false;
 				}
 
-				m_fh = new System.IO.StreamWriter (m_fName, true, System.Text.Encoding.GetEncoding (0));
+				m_fh = new System.IO.StreamWriter (m_fName, true, System.Text.Encoding.GetEncoding (65001));
 
 
 

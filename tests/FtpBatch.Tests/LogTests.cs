@@ -60,11 +60,26 @@ namespace FtpBatch.Tests
 
             log.Open(dir, "app.csv", 0, Abilitato | log2File.LOGCFG_HEADER | log2File.LOGCFG_LIMIT_FILE_SIZE, 21, 3, ';');
             for (int i = 1; i <= 3; i++)
-                log.Append(100, 0, "", "", i, "", "riga");
+                log.Append(100, 0, "", "", i, "", "riga è");
             log.Close();
 
-            Assert.Equal(new[] { Intestazione, "100;;;1;;riga", "100;;;2;;riga" }, Righe(dir + "app.csv-1.csv"));
-            Assert.Equal(new[] { Intestazione, "100;;;3;;riga" }, Righe(dir + "app.csv"));
+            Assert.Equal(new[] { Intestazione, "100;;;1;;riga è", "100;;;2;;riga è" }, Righe(dir + "app.csv-1.csv"));
+            Assert.Equal(new[] { Intestazione, "100;;;3;;riga è" }, Righe(dir + "app.csv"));
+        }
+
+        [Fact]
+        public void SeLaCopiaPrecedenteNonSiCancellaIlLogContinua()
+        {
+            string dir = FtpBatchExe.NuovaCartella();
+            Directory.CreateDirectory(dir + "app.csv-1.csv");
+            log2File log = new log2File();
+
+            log.Open(dir, "app.csv", 0, Abilitato | log2File.LOGCFG_HEADER | log2File.LOGCFG_LIMIT_FILE_SIZE, 21, 2, ';');
+            for (int i = 1; i <= 3; i++)
+                Assert.Equal(0, log.Append(100, 0, "", "", i, "", "riga"));
+            log.Close();
+
+            Assert.Equal(new[] { Intestazione, "100;;;1;;riga", "100;;;2;;riga", "100;;;3;;riga" }, Righe(dir + "app.csv"));
         }
 
         [Fact]
@@ -83,6 +98,27 @@ namespace FtpBatch.Tests
             // 21 days kept and 1000 lines a file.
             Assert.True(File.Exists(dir + "vecchio.csv"));
             Assert.False(File.Exists(dir + "app.csv-1.csv"));
+        }
+
+        [Fact]
+        public void UnVecchioFileNonCancellabileNonFermaLApertura()
+        {
+            string dir = FtpBatchExe.NuovaCartella();
+            File.WriteAllText(dir + "bloccato.csv", "");
+            File.SetLastWriteTime(dir + "bloccato.csv", DateTime.Now.AddDays(-30));
+            Process.Start("chattr", "+i " + dir + "bloccato.csv").WaitForExit();
+            log2File log = new log2File();
+            try
+            {
+                Assert.Equal(0, log.Open(dir, "app.csv", 0, Abilitato | log2File.LOGCFG_DELETE_OLD_LOGS, 21, 1000, ';'));
+                Assert.Equal(0, log.Append(100, 0, "", "", 0, "", "riga"));
+                log.Close();
+                Assert.True(File.Exists(dir + "bloccato.csv"));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + dir + "bloccato.csv").WaitForExit();
+            }
         }
 
         [Fact]

@@ -77,9 +77,9 @@ namespace Log_n
 
 			m_logID = 0;
 
-			m_delOldLogsDays = (int) LOGCFG_DELETE_OLD_LOGS_QT_DAYS;
+			m_delOldLogsDays = LOGCFG_DELETE_OLD_LOGS_QT_DAYS;
 			m_qtLogLines = 0;
-			m_MaxqtLogLines = (int) LOGCFG_LIMIT_FILE_SIZE_LINES;
+			m_MaxqtLogLines = LOGCFG_LIMIT_FILE_SIZE_LINES;
 
 			cnt = new counter_c ();
 
@@ -166,24 +166,24 @@ namespace Log_n
 
 			// A negative value for flags or line limit picks its default.
 			if ( m_flags < 0 )
-				m_flags = (int) LOGCFG_DEFAULT;
+				m_flags = LOGCFG_DEFAULT;
 
 			if ( m_delOldLogsDays < 0 )
-				m_delOldLogsDays = (int) LOGCFG_DELETE_OLD_LOGS_QT_DAYS;
+				m_delOldLogsDays = LOGCFG_DELETE_OLD_LOGS_QT_DAYS;
 
 			if ( m_MaxqtLogLines < 0 )
-				m_MaxqtLogLines = (int) LOGCFG_LIMIT_FILE_SIZE_LINES;
+				m_MaxqtLogLines = LOGCFG_LIMIT_FILE_SIZE_LINES;
 
 			// A disabled log closes any file already open and returns success without opening
 			// one. Later Append calls also return success, because WriteEnabled reports a skip.
-			if ( (m_flags & (int) LOGCFG_LOG_ENABLED) == 0 ) {
+			if ( (m_flags & LOGCFG_LOG_ENABLED) == 0 ) {
 				Close ();
 				return LOG_OK;
 			}
 
 			// This removes every file in the log's directory whose last write time is older than
 			// the cutoff, not only files of this log. It runs before any file is opened.
-			if ( (flags & (int) LOGCFG_DELETE_OLD_LOGS) != 0 )
+			if ( (flags & LOGCFG_DELETE_OLD_LOGS) != 0 )
 				deleteOldLogs (fullFileName, m_delOldLogsDays);
 
 			// Any file already open is closed before a new one is opened, so Open can be called
@@ -196,7 +196,7 @@ namespace Log_n
 				string strTimeStamp, strPid;
 				string strLongName2, strLongName, strDir, strName, strExt;
 
-				if ( (m_flags & (int) (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2 | LOGCFG_OPEN_NEW_FILE_PID)) != 0 ) {
+				if ( (m_flags & (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2 | LOGCFG_OPEN_NEW_FILE_PID)) != 0 ) {
 
 					strDir = System.IO.Path.GetDirectoryName (fullFileName);
 					strName = System.IO.Path.GetFileNameWithoutExtension (fullFileName);
@@ -206,7 +206,7 @@ namespace Log_n
 					// With TIMESTAMP alone the name gets yyyyMMddHHmmss. With TIMESTAMP2 alone it
 					// gets yyyyMM. With both it gets yyyyMMdd, so the combination of the two bits
 					// is a format of its own.
-					switch ( m_flags & (int) (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2) ) {
+					switch ( m_flags & (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2) ) {
 						case LOGCFG_OPEN_NEW_FILE_TIMESTAMP: 
 							getTimeStamp (0, out strTimeStamp);
 							strLongName += strTimeStamp;
@@ -227,10 +227,10 @@ namespace Log_n
 
 					// The underscore between date and pid is added only when both parts are
 					// present. This gives name_date_pid, name_date or name_pid.
-					if ( ((m_flags & (int) (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2)) != 0)
-						&& ((m_flags & (int) LOGCFG_OPEN_NEW_FILE_PID) != 0) )
+					if ( ((m_flags & (LOGCFG_OPEN_NEW_FILE_TIMESTAMP | LOGCFG_OPEN_NEW_FILE_TIMESTAMP2)) != 0)
+						&& ((m_flags & LOGCFG_OPEN_NEW_FILE_PID) != 0) )
 						strLongName += "_";
-					if ( (m_flags & (int) LOGCFG_OPEN_NEW_FILE_PID) != 0 ) {
+					if ( (m_flags & LOGCFG_OPEN_NEW_FILE_PID) != 0 ) {
 						getPid (out strPid);
 						strLongName += strPid;
 					}
@@ -240,9 +240,9 @@ namespace Log_n
 
 					// When appending to the same file, the suffix search is skipped, so a computed
 					// name that already exists is reused.
-					if ( (m_flags & (int) LOGCFG_APPEND_SAME_FILE) == 0 ) {
-						int begin = (int) 'A';
-						int end = (int) 'Z';
+					if ( (m_flags & LOGCFG_APPEND_SAME_FILE) == 0 ) {
+						int begin = 'A';
+						int end = 'Z';
 
 						// Try the plain name first, then suffixes A to Z, stopping at the first
 						// name that does not exist. If all 26 are taken, the Z name is kept and
@@ -284,12 +284,12 @@ namespace Log_n
 
 		private bool printHeader ()
 		{
-			if ( ((m_flags & (int) LOGCFG_HEADER) == 0) )
+			if ( ((m_flags & LOGCFG_HEADER) == 0) )
 				return true;
 
 			//Se nao estiver preenchendo o header e for apenedar em arquivo
 			//jaexistente, entao, nao deve escrever o header no arquivo.
-			if ( ((m_flags & (int) LOGCFG_APPEND_SAME_FILE) != 0) ) {
+			if ( ((m_flags & LOGCFG_APPEND_SAME_FILE) != 0) ) {
 				// When appending, the header is written only if the file is still empty. This
 				// avoids repeating it in the middle of an existing log.
 				long size = m_fh.BaseStream.Length;
@@ -298,13 +298,13 @@ namespace Log_n
 			}
 
 
-			if ( ((m_flags & (int) LOGCFG_LOG_ID) != 0) ) {
+			if ( ((m_flags & LOGCFG_LOG_ID) != 0) ) {
 				m_fh.Write ("logID{0}", m_sep.ToString ());
 			}
-			if ( ((m_flags & (int) LOGCFG_TIMESTAMP) != 0) ) {
+			if ( ((m_flags & LOGCFG_TIMESTAMP) != 0) ) {
 				m_fh.Write ("Date{0}", m_sep.ToString ());
 			}
-			if ( ((m_flags & (int) LOGCFG_PROFILER) != 0) ) {
+			if ( ((m_flags & LOGCFG_PROFILER) != 0) ) {
 				m_fh.Write ("Profiler(h:m:s.mmm'uuu){0}", m_sep.ToString ());
 			}
 
@@ -378,13 +378,13 @@ namespace Log_n
 
 			int ret;
 
-			if ( ((m_flags & (int) LOGCFG_LIMIT_FILE_SIZE) != 0) ) {
+			if ( ((m_flags & LOGCFG_LIMIT_FILE_SIZE) != 0) ) {
 				ret = limitFileSize ();
 				if ( ret != LOG_OK )
 					return ret;
 			}
 
-			if ( ((m_flags & (int) LOGCFG_LOG_ID) != 0) ) {
+			if ( ((m_flags & LOGCFG_LOG_ID) != 0) ) {
 				try {
 					m_fh.Write ("{0}{1}", m_logID, m_sep);
 				} catch {
@@ -393,8 +393,8 @@ namespace Log_n
 			}
 
 			string strTimeStamp;
-			if ( ((m_flags & (int) LOGCFG_TIMESTAMP) != 0) ) {
-				getTimeStamp ((int) 2, out strTimeStamp);
+			if ( ((m_flags & LOGCFG_TIMESTAMP) != 0) ) {
+				getTimeStamp (2, out strTimeStamp);
 				try {
 					m_fh.Write (strTimeStamp);
 				} catch {
@@ -403,7 +403,7 @@ namespace Log_n
 			}
 
 			int hrs, min, secs, msecs, usecs;
-			if ( ((m_flags & (int) LOGCFG_PROFILER) != 0) )
+			if ( ((m_flags & LOGCFG_PROFILER) != 0) )
 				switch ( performanceCounter ) {
 					case 0: 
 						cnt.startCounter (0);
@@ -448,7 +448,7 @@ namespace Log_n
 				return LOG_WRITE_ERROR;
 			}
 
-			if ( ((m_flags & (int) LOGCFG_FLUSH) != 0) )
+			if ( ((m_flags & LOGCFG_FLUSH) != 0) )
 				m_fh.Flush ();
 
 			return LOG_OK;
@@ -493,21 +493,21 @@ namespace Log_n
 			else if ( err != LOG_OK )
 				return err;
 
-			if ( (m_flags & (int) LOGCFG_DUMP) == 0 )
+			if ( (m_flags & LOGCFG_DUMP) == 0 )
 				return LOG_OK;
 
 			string strMsg, strMsg1;
 
 			int pos;
-			int len = (int) pBuffer.Length;
+			int len = pBuffer.Length;
 			strMsg1 = string.Format ("memory dump ({0} bytes)", len);
 			for ( pos = 0, strMsg = ""; pos < len; pos++ ) {
 				//Marca a posição a cada 10 bytes
 				if ( pos % 10 == 0 )
-					strMsg += string.Format ("[da {0} a {1}]=", (int) pos + 1, (int) (pos + 10));
-				int c = (int) pBuffer[pos];
+					strMsg += string.Format ("[da {0} a {1}]=", pos + 1, pos + 10);
+				int c = pBuffer[pos];
 				string strPrint;
-				if ( (c > (int) LOGCFG_LIMIT_FILE_SIZE) && (c < '\u007F') )
+				if ( (c > ' ') && (c < '\u007F') )
 					strPrint = "(" + c.ToString () + ")";
 				else
 					strPrint = "   ";
@@ -521,7 +521,7 @@ namespace Log_n
 
 		private int WriteEnabled (uint level)
 		{
-			if ( ((m_flags & (int) LOGCFG_LOG_ENABLED) == 0) )
+			if ( ((m_flags & LOGCFG_LOG_ENABLED) == 0) )
 				return LOG_LEVEL_SKIP;
 
 			// Only levels at or above the configured level are written. A level with its high bit

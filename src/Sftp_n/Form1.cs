@@ -476,7 +476,7 @@ namespace Sftp_n
             {
                 res = tx();
             }
-            else // m_ooperazione == "rx" =riceve
+            else // m_op == "rx" =riceve
             {
                 res = rx();
             }
@@ -817,8 +817,7 @@ namespace Sftp_n
             // Folders are removed by whole month. The cutoff is server now minus
             // delete_after_days, and only months strictly before the cutoff month go. Example: if
             // the cutoff falls in month 04 of a year, folder yyyy03 is removed and yyyy04 is kept.
-            string yyyymm_max_to_del = dtNowServer.ToString("yyyyMM");
-            int yyyymm_max_3_to_del = Int32.Parse(yyyymm_max_to_del);
+            int yyyymm_max_to_del = Int32.Parse(dtNowServer.ToString("yyyyMM"));
 
             // Lower bound of the range; six-digit numbers below it are never treated as month
             // folders.
@@ -833,13 +832,13 @@ namespace Sftp_n
                 // they are left alone.
                 try { yyyymm = Int32.Parse(dirName); }
                 catch { yyyymm = -1; }
-                if (yyyymm >= yyyymm_min_to_del && yyyymm < yyyymm_max_3_to_del)
+                if (yyyymm >= yyyymm_min_to_del && yyyymm < yyyymm_max_to_del)
                 {
                     // cancella il contenuto (non ricorsivo)
                     try
                     {
-                        System.Collections.ArrayList SfileListTmp1 = scp.GetFileList(this.m_remDir + dirName + "/*");
-                        foreach (String FileName in SfileListTmp1)
+                        System.Collections.ArrayList SfileListDir = scp.GetFileList(this.m_remDir + dirName + "/*");
+                        foreach (String FileName in SfileListDir)
                         {
                             // Entries starting with "." are not deleted. A folder that still holds
                             // one makes RmDir fail, and the run ends with an error.
@@ -880,8 +879,8 @@ namespace Sftp_n
                     continue;
                 // The target folder is named yyyyMM from the file's own timestamp. This is the
                 // six-digit form that DeleteOldFiles matches with "??????".
-                String product_yyyy = dtRemFile.ToString("yyyyMM");
-                string destDir = this.m_remDir + product_yyyy;
+                String product_yyyymm = dtRemFile.ToString("yyyyMM");
+                string destDir = this.m_remDir + product_yyyymm;
                 System.Collections.ArrayList dfileList = null;
                 // A failed, null or empty listing is taken to mean the folder does not exist yet.
                 try { dfileList = scp.GetFileList(destDir); }
@@ -899,7 +898,7 @@ namespace Sftp_n
                 }
                 catch
                 {
-                    errMsg = "Errore (minuscolo/maiuscolo ?) spostando in " + product_yyyy + "/ i file " + this.sostituisciEstensione(FileName, ".*");
+                    errMsg = "Errore (minuscolo/maiuscolo ?) spostando in " + product_yyyymm + "/ i file " + this.sostituisciEstensione(FileName, ".*");
                     return false;
                 }
             }
